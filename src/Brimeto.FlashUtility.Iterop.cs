@@ -58,6 +58,13 @@ namespace Brimeto.FlashUtility.Interop
         Removed = (Error + 1),
     }
     
+    [CoClassAttribute(typeof(FlashEngineClass))]
+    [Guid("ACF4B727-D7A9-415B-916E-EFD118461925")]
+    [ComImport()]
+    public interface FlashEngine : IFlashEngine
+    {
+    }
+    
     /// <summary>
     /// Declares the creatable coclass; the runtime routes each extern member to the COM object, so
     /// every signature here must match the IFlashEngine declaration, or calls through the class and
@@ -249,6 +256,13 @@ namespace Brimeto.FlashUtility.Interop
         public int nTaskCount;
         
         public int nTaskIndex;
+    }
+    
+    [CoClassAttribute(typeof(FlashReportClass))]
+    [Guid("9C30FCE7-875B-4065-B209-9C822E2A3A4D")]
+    [ComImport()]
+    public interface FlashReport : IFlashReport
+    {
     }
     
     /// <summary>
