@@ -136,10 +136,17 @@ static HRESULT read_firmware(const WCHAR *path, char *version, long *length)
     return S_OK;
 }
 
-static void log_call(Object *e, const char *format, ...)
+/* Appends "call node arguments" to flash.log; node may be NULL, format gives the arguments. */
+static void log_call(Object *e, const char *call, const WCHAR *node, const char *format, ...)
 {
     va_list args;
     if (!e->log) return;
+    fputs(call, e->log);
+    if (node) {
+        char *name = utf8(node);
+        fprintf(e->log, " %s", name);
+        free(name);
+    }
     va_start(args, format);
     vfprintf(e->log, format, args);
     va_end(args);
@@ -293,33 +300,27 @@ static HRESULT Initialize(Object *e, const WCHAR *firmware, const WCHAR *logDire
     }
     wcopy(e->firmware, firmware, 256);
     e->initialized = 1;
-    path = utf8(firmware);
-    log_call(e, "Initialize %s %s", path, dir);
-    free(path);
+    log_call(e, "Initialize", firmware, " %s", dir);
     free(dir);
     return S_OK;
 }
 
 static HRESULT StartNode2(Object *e, const WCHAR *node, VARIANT_BOOL ignoreBatteryStatus, VARIANT_BOOL setRealTimeClock)
 {
-    char *name = utf8(node);
-    log_call(e, "StartNode2 %s %d %d", name, ignoreBatteryStatus != 0, setRealTimeClock != 0);
-    free(name);
+    log_call(e, "StartNode2", node, " %d %d", ignoreBatteryStatus != 0, setRealTimeClock != 0);
     return flash(e, node, 0, 0, 0);
 }
 
 static HRESULT StartNode(Object *e, const WCHAR *node, VARIANT_BOOL ignoreBatteryStatus)
 {
-    char *name = utf8(node);
-    log_call(e, "StartNode %s %d", name, ignoreBatteryStatus != 0);
-    free(name);
+    log_call(e, "StartNode", node, " %d", ignoreBatteryStatus != 0);
     return flash(e, node, 0, 0, 0);
 }
 
 static HRESULT StartNetwork(Object *e, int32_t nNetworkId, VARIANT_BOOL ignoreBatteryStatus, WCHAR **result)
 {
     char name[32];
-    log_call(e, "StartNetwork %d %d", nNetworkId, ignoreBatteryStatus != 0);
+    log_call(e, "StartNetwork", NULL, " %d %d", nNetworkId, ignoreBatteryStatus != 0);
     sprintf(name, "NET%d", nNetworkId);
     return start_named(e, name, 0, 0, nNetworkId, result);
 }
@@ -327,7 +328,7 @@ static HRESULT StartNetwork(Object *e, int32_t nNetworkId, VARIANT_BOOL ignoreBa
 static HRESULT StartNetworkEx(Object *e, int32_t nNetworkId, int32_t nFI, int32_t nSerial, VARIANT_BOOL ignoreBatteryStatus, WCHAR **result)
 {
     char name[64];
-    log_call(e, "StartNetworkEx %d %d %d %d", nNetworkId, nFI, nSerial, ignoreBatteryStatus != 0);
+    log_call(e, "StartNetworkEx", NULL, " %d %d %d %d", nNetworkId, nFI, nSerial, ignoreBatteryStatus != 0);
     sprintf(name, "NET%d-FI%d-%d", nNetworkId, nFI, nSerial);
     return start_named(e, name, nFI, nSerial, nNetworkId, result);
 }
@@ -335,23 +336,21 @@ static HRESULT StartNetworkEx(Object *e, int32_t nNetworkId, int32_t nFI, int32_
 static HRESULT StartInterface(Object *e, int32_t nFI, int32_t nSerial, VARIANT_BOOL ignoreBatteryStatus, WCHAR **result)
 {
     char name[64];
-    log_call(e, "StartInterface %d %d %d", nFI, nSerial, ignoreBatteryStatus != 0);
+    log_call(e, "StartInterface", NULL, " %d %d %d", nFI, nSerial, ignoreBatteryStatus != 0);
     sprintf(name, "FI%d-%d", nFI, nSerial);
     return start_named(e, name, nFI, nSerial, 0, result);
 }
 
 static HRESULT StopNode(Object *e, const WCHAR *node)
 {
-    char *name = utf8(node);
-    log_call(e, "StopNode %s", name);
-    free(name);
+    log_call(e, "StopNode", node, "");
     return stop(e, node);
 }
 
 static HRESULT StopNetwork(Object *e, int32_t nNetworkId)
 {
     char name[32];
-    log_call(e, "StopNetwork %d", nNetworkId);
+    log_call(e, "StopNetwork", NULL, " %d", nNetworkId);
     sprintf(name, "NET%d", nNetworkId);
     return stop_named(e, name);
 }
@@ -359,14 +358,14 @@ static HRESULT StopNetwork(Object *e, int32_t nNetworkId)
 static HRESULT StopInterface(Object *e, int32_t nFI, int32_t nSerial)
 {
     char name[64];
-    log_call(e, "StopInterface %d %d", nFI, nSerial);
+    log_call(e, "StopInterface", NULL, " %d %d", nFI, nSerial);
     sprintf(name, "FI%d-%d", nFI, nSerial);
     return stop_named(e, name);
 }
 
 static HRESULT CheckClose(Object *e)
 {
-    log_call(e, "CheckClose");
+    log_call(e, "CheckClose", NULL, "");
     for (int i = 0; i < e->sinkCount; i++)
         ((PingFn)e->sinks[i].sink->vtbl[5])(e->sinks[i].sink);
     return S_OK;
@@ -374,7 +373,7 @@ static HRESULT CheckClose(Object *e)
 
 static HRESULT Close(Object *e)
 {
-    log_call(e, "Close");
+    log_call(e, "Close", NULL, "");
     release_sinks(e);
     if (e->log) fclose(e->log);
     e->log = NULL;
@@ -385,7 +384,7 @@ static HRESULT AddCallback(Object *e, const GUID *riid, Unknown *pCallback, int3
 {
     void *sink;
     HRESULT hr;
-    log_call(e, "AddCallback");
+    log_call(e, "AddCallback", NULL, "");
     if (e->sinkCount == 32) return E_INVALIDARG;
     hr = ((QueryInterfaceFn)pCallback->vtbl[0])(pCallback, riid, &sink);
     if (hr != S_OK) return hr;
@@ -396,7 +395,7 @@ static HRESULT AddCallback(Object *e, const GUID *riid, Unknown *pCallback, int3
 
 static HRESULT RemoveCallback(Object *e, int32_t nCookie)
 {
-    log_call(e, "RemoveCallback %d", nCookie);
+    log_call(e, "RemoveCallback", NULL, " %d", nCookie);
     for (int i = 0; i < e->sinkCount; i++) {
         if (e->sinks[i].cookie != nCookie) continue;
         ((RefFn)e->sinks[i].sink->vtbl[2])(e->sinks[i].sink);
@@ -408,18 +407,14 @@ static HRESULT RemoveCallback(Object *e, int32_t nCookie)
 
 static HRESULT RetryFailed(Object *e, const WCHAR *node)
 {
-    char *name = utf8(node);
-    log_call(e, "RetryFailed %s", name);
-    free(name);
+    log_call(e, "RetryFailed", node, "");
     return flash(e, node, 0, 0, 0);
 }
 
 static HRESULT RestartNode(Object *e, const WCHAR *node)
 {
-    char *name = utf8(node);
     FlashProgressItem p;
-    log_call(e, "RestartNode %s", name);
-    free(name);
+    log_call(e, "RestartNode", node, "");
     if (!find_node(e, node)) return E_CALRIVO_WAIT_TIMEOUT_RESPONSE;
     progress_item(&p, node, NULL);
     update(e, ActionFlash, &p, ProgressRestart, 0);
@@ -429,12 +424,11 @@ static HRESULT RestartNode(Object *e, const WCHAR *node)
 
 static HRESULT GetFirmwareVersion(Object *e, const WCHAR *firmware, WCHAR **result)
 {
-    char version[128], *name = utf8(firmware);
+    char version[128];
     WCHAR text[128];
     long length;
     HRESULT hr;
-    log_call(e, "GetFirmwareVersion %s", name);
-    free(name);
+    log_call(e, "GetFirmwareVersion", firmware, "");
     hr = read_firmware(firmware, version, &length);
     if (hr != S_OK) return hr;
     wfromascii(text, version, 128);
@@ -444,10 +438,9 @@ static HRESULT GetFirmwareVersion(Object *e, const WCHAR *firmware, WCHAR **resu
 
 static HRESULT GetInstrumentFirmwareVersion(Object *e, const WCHAR *node, InstrumentVersion *result)
 {
-    char *name = utf8(node), type = 0;
+    char type = 0;
     Node *held = find_node(e, node);
-    log_call(e, "GetInstrumentFirmwareVersion %s", name);
-    free(name);
+    log_call(e, "GetInstrumentFirmwareVersion", node, "");
     if (!held) return E_CALRIVO_WAIT_TIMEOUT_RESPONSE;
     memset(result, 0, sizeof *result);
     sscanf(held->version, "%c%d.%d.%d", &type, &result->major, &result->sub, &result->steps);
